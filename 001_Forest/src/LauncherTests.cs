@@ -56,7 +56,7 @@ internal class LauncherTests {
             // These two fixture files stand for the game executable and a save, and are checked
             // after uninstall to prove they were left alone.
             ModEngine e=new ModEngine(game);
-            Step("archive hash pinned",delegate(){ Assert(ModEngine.Hash(resource("Redloader.zip"))=="1429bee2fe6a5b1b82bb06a447762b09e9faf077138966fbfe65c687123fd4eb","hash"); });
+            Step("archive hash pinned",delegate(){ Assert(ModEngine.Hash(resource("Redloader.zip"))=="dbadd599d24270592eeddd191aed70eba7cca12ece29730431386825b8db968e","hash"); });
             Step("path traversal rejected",delegate(){ Reject(delegate(){ModEngine.SafePath(game,"../outside");}); });
             Step("alternate data stream rejected",delegate(){ Reject(delegate(){ModEngine.SafePath(game,"Mods/test.dll:evil");}); });
             Step("absolute path rejected",delegate(){ Reject(delegate(){ModEngine.SafePath(game,"C:\\Windows\\evil");}); });

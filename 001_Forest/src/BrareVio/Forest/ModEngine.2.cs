@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 namespace BrareVio.Forest {
     public class ModEngine {
-        public const string LoaderHash="1429bee2fe6a5b1b82bb06a447762b09e9faf077138966fbfe65c687123fd4eb";
+        public const string LoaderHash="dbadd599d24270592eeddd191aed70eba7cca12ece29730431386825b8db968e";
         private readonly JavaScriptSerializer Json=new JavaScriptSerializer();
         public readonly string Root;
         private readonly string Data;
@@ -28,7 +28,7 @@ namespace BrareVio.Forest {
             if(string.IsNullOrEmpty(rel)||rel.StartsWith("\\")||rel.Contains(":")||rel.Split('\\').Any(x=>x==".."||x=="."||x.EndsWith(".")||x.EndsWith(" ")||x.IndexOfAny(Path.GetInvalidFileNameChars())>=0))throw new IOException("Unsafe package path: "+rel);
             foreach(var seg in rel.Split('\\'))if(new[]{"CON","PRN","AUX","NUL","COM1","COM2","COM3","COM4","LPT1","LPT2","LPT3"}.Contains(seg.Split('.')[0].ToUpperInvariant()))throw new IOException("Reserved package path");
             string full=Path.GetFullPath(Path.Combine(root,rel));
-            if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("Package leaves game folder");
+            if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("Package leaves game folder");
             // Walks every ancestor up to the drive root. A junction or symlink anywhere could
             // redirect a write outside the game folder even though the text check passed.
             for(var cur=full;cur!=null;cur=Path.GetDirectoryName(cur))if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked folders are not supported: "+cur);

@@ -41,9 +41,9 @@ static class PinnedPackTests {
             test("damaged embedded module rejected before loader writes",()=>{bool rejected=false;Func<string,byte[]> source=n=>n.StartsWith("Pack.")?new byte[1]:resource(n);
                 try{PinnedPack.Read(source);}catch(IOException){rejected=true;}check(rejected&&!Directory.Exists(Path.Combine(root,"Mods")),"bad archive accepted or game modified");});
             test("actual loader and complete frozen module set installs",()=>{engine.Install(resource("Redloader.zip"),resource("TordaTec.dll"),System.Text.Encoding.UTF8.GetString(resource("ClientManifest.json")));
-                // 278 is the exact number of managed files the frozen pack produces; any change to
-                // the pack bytes changes it.
-                string[] names=engine.UpdatePinnedMods(packages);check(names.Length==12&&engine.Mods().Count()==12,"module count");engine.Verify();check(engine.ReadState().Files.Count==278,"actual managed path count");});
+                // 30 is the exact number of managed files the frozen pack produces (3 loader files,
+                // 2 for TordaTec, 25 from the other eleven modules); adding or removing a file changes it.
+                string[] names=engine.UpdatePinnedMods(packages);check(names.Length==12&&engine.Mods().Count()==12,"module count");engine.Verify();check(engine.ReadState().Files.Count==30,"actual managed path count");});
             test("both genuine vehicle assets and RPG modules retain canonical paths",()=>{foreach(string p in new[]{"Mods/cvn80_model","Mods/PlaneMod/AssetBundle/planebundle","Mods/RPGoftheForrest.dll","Mods/BrareVioRpgAdapter.dll","Mods/ForestTalk.dll"})check(File.Exists(Path.Combine(root,p)),p);});
             test("every module provides version and verified DLL details",()=>{foreach(string name in engine.Mods()){string details=engine.DescribeMod(name);check(details.Contains("DLL VERIFIED")&&details.Contains("version "),name+" details");}});
             // A repeat install must leave state.json byte-for-byte unchanged.
