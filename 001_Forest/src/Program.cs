@@ -59,3 +59,36 @@ static class LauncherUpgradeUiTests
  }
 
 }
+
+static class Program
+{
+ /// <summary>
+ /// The one resource reader: embedded resource bytes by logical name, IOException when absent.
+ /// </summary>
+ internal static byte[] Resource(string name){using(Stream s=typeof(Program).Assembly.GetManifestResourceStream(name)){if(s==null)throw new IOException("Missing embedded resource: "+name);using(var m=new MemoryStream()){s.CopyTo(m);return m.ToArray();}}}
+ internal static PrerequisiteManager Requirements(){return new PrerequisiteManager(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BrareVio","ForestLauncher","Prerequisites"),new WindowsRequirementPlatform());}
+ /// <summary>
+ /// The self-test flags return the test's own exit code and run neither the bootstrap nor the
+ /// update check; a plain start first moves to the per-user copy.
+ /// </summary>
+ [STAThread]
+ static int Main(string[] args)
+ {
+  Application.EnableVisualStyles();
+  switch(args.Length>0?args[0]:"")
+  {
+   case "--self-test":return LauncherTests.Run(Resource);
+   case "--ui-test":return LauncherUiTests.Run(new Launcher(Requirements));
+   case "--requirements-test":return PrerequisiteTests.Run();
+   case "--requirements-audit":return PrerequisiteTests.Audit(args[1]);
+   case "--requirements-ui-test":return PrerequisiteTests.Ui(Resource);
+   case "--full-pack-test":return PinnedPackTests.Run(Resource);
+   case "--upgrade-ui-test":return LauncherUpgradeUiTests.Run(Resource);
+   case "--apply-launcher-update":return SelfUpdater.Apply(args[1]);
+   case "--after-launcher-update":break;
+   default:if(SelfUpdater.BootstrapLocal())return 0;break;
+  }
+  Application.Run(new Launcher(Requirements){CheckUpdates=true});
+  return 0;
+ }
+}
