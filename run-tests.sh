@@ -15,6 +15,9 @@ for flag in --self-test --ui-test --requirements-test --requirements-ui-test --f
     MONO_IOMAP=all timeout 600 xvfb-run -a mono "$exe" "$flag" >"$out" 2>&1
     result "$flag" $?
 done
+dotnet test 002_part/tests -nologo -v q >"$out" 2>&1
+result "TordaTec tests" $?
+grep -E "Passed!|Failed!" "$out"
 rm -f "$out"
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
