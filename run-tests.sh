@@ -11,7 +11,8 @@ result() {
     if [ "$2" -eq 0 ]; then passed=$((passed + 1)); echo "PASS $1"
     else failed=$((failed + 1)); echo "FAIL $1 (exit $2)"; tail -n 40 "$out"; fi
 }
-for flag in --self-test --ui-test --requirements-test --requirements-ui-test --full-pack-test --upgrade-ui-test; do
+for flag in --self-test --ui-test --requirements-test --requirements-ui-test --full-pack-test --upgrade-ui-test \
+        --npc-settings-test --self-update-test; do
     MONO_IOMAP=all timeout 600 xvfb-run -a mono "$exe" "$flag" >"$out" 2>&1
     result "$flag" $?
 done

@@ -84,6 +84,8 @@ static class Program
    case "--requirements-ui-test":return PrerequisiteTests.Ui(Resource);
    case "--full-pack-test":return PinnedPackTests.Run(Resource);
    case "--upgrade-ui-test":return LauncherUpgradeUiTests.Run(Resource);
+   case "--npc-settings-test":return NpcPresetTests.Run();
+   case "--self-update-test":return SelfUpdateTests.Run();
    case "--apply-launcher-update":return SelfUpdater.Apply(args[1]);
    case "--after-launcher-update":break;
    default:if(SelfUpdater.BootstrapLocal())return 0;break;

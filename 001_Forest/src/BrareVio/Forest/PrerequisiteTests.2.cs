@@ -8,7 +8,7 @@ namespace BrareVio.Forest
         /// Passes only when the action throws a T (a subclass counts); no exception, or any other
         /// one, fails the check.
         /// </summary>
-        static void Reject<T>(Action action) where T : Exception
+        internal static void Reject<T>(Action action) where T : Exception
         {
             try { action(); } catch (T) { return; }
             throw new Exception("Expected " + typeof(T).Name);
