@@ -49,7 +49,7 @@ namespace BrareVio.Forest
             folder.SetBounds(12, 32, w - 24, 23);
             Add(folder, AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
             AddButton("Install requirements", 12, 64, (root, write) => requirements().Ensure(write));
-            AddButton("Install / update pack", 190, 64, (root, write) => InstallPack(root, write));
+            AddButton("Install / update pack", 190, 64, InstallPack);
             AddButton("Play with mods", 368, 64, Play);
             AddButton("Import mod…", 12, 100, null).Click += delegate { ImportMod(); };
             loaderSwitch = AddButton("Disable mods", 190, 100, (root, write) => { ModEngine engine = new ModEngine(root); bool enable = !engine.Enabled; engine.SetEnabled(enable); write(enable ? "Mods enabled." : "Mods disabled; the game starts vanilla."); });
