@@ -23,7 +23,6 @@ namespace BrareVio.Forest
         readonly TextBox details = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         readonly ListBox mods = new ListBox { IntegralHeight = false };
         readonly Button loaderSwitch;
-        string[] modNames = new string[0];
         bool updating;
 
         public bool IsBusy { get; private set; }
@@ -110,7 +109,7 @@ namespace BrareVio.Forest
         void Finish(string[] names, bool enabled)
         {
             if (updating) { Close(); return; }
-            if (!names.SequenceEqual(modNames)) { modNames = names; mods.Items.Clear(); mods.Items.AddRange(names); }
+            if (!names.SequenceEqual(mods.Items.Cast<string>())) { mods.Items.Clear(); mods.Items.AddRange(names); }
             loaderSwitch.Text = enabled ? "Disable mods" : "Enable mods";
             foreach (Button b in Controls.OfType<Button>()) b.Enabled = true;
             IsBusy = false;
