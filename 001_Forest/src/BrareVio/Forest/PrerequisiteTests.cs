@@ -108,9 +108,10 @@ namespace BrareVio.Forest
             string bad = file + ".partial-fixture";
             // The copy is named differently from the pinned file, so a publisher check on it
             // exercises the path that must reject a file without its own valid signature; the
-            // result row then records that rejection as true.
-            try { File.Copy(file, bad, false); win.VerifyPublisher(bad); } finally { if (File.Exists(bad)) File.Delete(bad); }
-            rows.Add(new { p.Id, detected = win.Installed(p.Id), officialSignature = true, localSha = true, rejectsUnsignedFile = true });
+            // result row then records whether that check rejected it.
+            bool rejected = false;
+            try { File.Copy(file, bad, false); win.VerifyPublisher(bad); } catch (CryptographicException) { rejected = true; } finally { if (File.Exists(bad)) File.Delete(bad); }
+            rows.Add(new { p.Id, detected = win.Installed(p.Id), officialSignature = true, localSha = true, rejectsUnsignedFile = rejected });
         }
         Report("REQUIREMENTS-AUDIT.json", new { rows = rows.ToArray(), note = "Real pinned Microsoft files, native WinVerifyTrust and registry reads. No installer execution or elevation." });
         return 0;
@@ -164,9 +165,9 @@ namespace BrareVio.Forest
                         // false at startup would be read as a finished run.
                         if (!started) return;
                         // A hung pipeline never leaves IsBusy, and closing the form could hang as
-                        // well, so after 60 seconds the process writes a timeout report and exits
-                        // with code 1.
-                        if (form.IsBusy) { if (DateTime.UtcNow > end) { Report("REQUIREMENTS-UI-TIMEOUT.json", new { error = "UI pipeline timeout" }); Environment.Exit(1); } return; }
+                        // well, so after 60 seconds the process puts the user's marker back, writes
+                        // a timeout report and exits with code 1, which skips the finally block.
+                        if (form.IsBusy) { if (DateTime.UtcNow > end) { if (priorCache != null) File.WriteAllBytes(cacheMarker, priorCache); else if (File.Exists(cacheMarker)) File.Delete(cacheMarker); Report("REQUIREMENTS-UI-TIMEOUT.json", new { error = "UI pipeline timeout" }); Environment.Exit(1); } return; }
                         timer.Stop();
                         try
                         {
