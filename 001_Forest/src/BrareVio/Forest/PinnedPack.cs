@@ -51,6 +51,10 @@ static class PinnedPackTests {
                 check(first.SequenceEqual(File.ReadAllBytes(Path.Combine(root,".BrareVioMods/state.json"))),"state changed");engine.Verify();});
             test("restore preserves user configuration conversation and save fixtures",()=>{Directory.CreateDirectory(Path.Combine(root,"UserData/ForestTalk"));File.WriteAllText(Path.Combine(root,"UserData/ForestTalk/private.fixture"),"PRESERVE PRIVATE SETTINGS");File.WriteAllText(Path.Combine(root,"save.fixture"),"PRESERVE SAVE");
                 engine.Uninstall();check(!engine.Installed,"still installed");check(File.ReadAllText(Path.Combine(root,"UserData/ForestTalk/private.fixture"))=="PRESERVE PRIVATE SETTINGS"&&File.ReadAllText(Path.Combine(root,"save.fixture"))=="PRESERVE SAVE","userdata changed");check(!File.Exists(Path.Combine(root,"Mods/RPGoftheForrest.dll")),"managed DLL remains");});
+            // Modules installed by InstallPinnedMods are recorded as the pack's, so a later pack
+            // without the twelfth module deletes it.
+            test("later pack removes a module it drops from installed pinned mods",()=>{engine.Install(resource("Redloader.zip"),resource("TordaTec.dll"),System.Text.Encoding.UTF8.GetString(resource("ClientManifest.json")));engine.InstallPinnedMods(packages);
+                engine.UpdatePinnedMods(packages.Take(11));check(engine.Mods().Length==11&&!File.Exists(Path.Combine(root,"Mods/BrareVioBlueprintUnlock.dll")),"dropped module still installed");engine.Verify();});
         }finally{try{Directory.Delete(root,true);}catch(Exception ex){failed.Add("fixture cleanup: "+ex.Message);}}
         File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"FULL-PACK-TEST.json"),new JavaScriptSerializer().Serialize(new{passed,failed,note="Actual Windows filesystem + frozen embedded package bytes; does not execute mods/game."}));return failed.Count==0?0:1;
     }
