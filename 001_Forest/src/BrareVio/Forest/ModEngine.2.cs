@@ -124,7 +124,7 @@ namespace BrareVio.Forest {
                 string ext=Path.GetExtension(rel).ToLowerInvariant();if(new[]{".exe",".bat",".cmd",".ps1",".vbs",".scr"}.Contains(ext))throw new IOException("Unexpected executable/script in mod archive.");
                 // Only the DLL named after the manifest folder is accepted. With a folder "Foo"
                 // this is "Foo.dll", or "Mods/Foo.dll" when prefixed.
-                if(ext==".dll"&&f.Key!=mainDll)throw new IOException("Only one main DLL is supported per import.");
+                if(ext==".dll"&&!string.Equals(f.Key,mainDll,StringComparison.OrdinalIgnoreCase))throw new IOException("Only one main DLL is supported per import.");
                 if(files.ContainsKey(rel))throw new IOException("Duplicate normalized package file");
                 files.Add(rel,f.Value);}
             return files;
