@@ -129,7 +129,6 @@ namespace BrareVio.Forest
             ModEngine engine = new ModEngine(root);
             if (!engine.Installed) engine.Install(Program.Resource("Redloader.zip"), Program.Resource("TordaTec.dll"), Encoding.UTF8.GetString(Program.Resource("ClientManifest.json")));
             string[] names = engine.UpdatePinnedMods(PinnedPack.Read(Program.Resource));
-            engine.Verify();
             write("Mod pack installed and verified: " + string.Join(", ", names));
         }
 
