@@ -166,9 +166,9 @@ namespace BrareVio.Forest {
             }
             // The pack's paths join the record, so a later update pack that drops one of these
             // mods deletes its files.
-            var bundled=(state.BundledPaths??new List<string>()).Union(payload.Keys,StringComparer.OrdinalIgnoreCase).OrderBy(x=>x,StringComparer.Ordinal).ToList();
-            bool recorded=(state.BundledPaths??new List<string>()).SequenceEqual(bundled);state.BundledPaths=bundled;
-            if(missing.Count>0)Apply(missing,state);else if(!recorded)Save(state);
+            var before=state.BundledPaths??new List<string>();
+            state.BundledPaths=before.Union(payload.Keys,StringComparer.OrdinalIgnoreCase).OrderBy(x=>x,StringComparer.Ordinal).ToList();
+            if(missing.Count>0)Apply(missing,state);else if(!before.SequenceEqual(state.BundledPaths))Save(state);
             return ids.OrderBy(x=>x,StringComparer.OrdinalIgnoreCase).ToArray();
         }
         public void Uninstall(){Guard();Verify();var s=ReadState();string tx=Path.Combine(Data,"removed-"+DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));Directory.CreateDirectory(tx);var moved=new List<KeyValuePair<string,string>>();

@@ -126,6 +126,7 @@ namespace BrareVio.Forest
         // Null means no marker existed before the run, and the cleanup then deletes any marker the
         // run created instead of writing one back.
         byte[] priorCache = File.Exists(cacheMarker) ? File.ReadAllBytes(cacheMarker) : null;
+        Action restoreMarker = delegate { if (priorCache != null) File.WriteAllBytes(cacheMarker, priorCache); else if (File.Exists(cacheMarker)) File.Delete(cacheMarker); };
         try
         {
             // The cancel run comes first and each run uses its own game folder and cache, so the
@@ -167,7 +168,7 @@ namespace BrareVio.Forest
                         // A hung pipeline never leaves IsBusy, and closing the form could hang as
                         // well, so after 60 seconds the process puts the user's marker back, writes
                         // a timeout report and exits with code 1, which skips the finally block.
-                        if (form.IsBusy) { if (DateTime.UtcNow > end) { if (priorCache != null) File.WriteAllBytes(cacheMarker, priorCache); else if (File.Exists(cacheMarker)) File.Delete(cacheMarker); Report("REQUIREMENTS-UI-TIMEOUT.json", new { error = "UI pipeline timeout" }); Environment.Exit(1); } return; }
+                        if (form.IsBusy) { if (DateTime.UtcNow > end) { restoreMarker(); Report("REQUIREMENTS-UI-TIMEOUT.json", new { error = "UI pipeline timeout" }); Environment.Exit(1); } return; }
                         timer.Stop();
                         try
                         {
@@ -187,7 +188,7 @@ namespace BrareVio.Forest
                 if (failure != null) throw failure;
             }
         }
-        finally { if (priorCache != null) File.WriteAllBytes(cacheMarker, priorCache); else if (File.Exists(cacheMarker)) File.Delete(cacheMarker); Directory.Delete(root, true); }
+        finally { restoreMarker(); Directory.Delete(root, true); }
         Report("REQUIREMENTS-UI-TEST.json", new { checks = checks.ToArray(), note = "Actual WinForms message-loop/button/task pipeline, real embedded mod install; prerequisites use deterministic fixture, no game launch." });
         return 0;
     }
