@@ -3,8 +3,8 @@
 # then the TordaTec tests. Prints each result and ends with "N passed, N failed".
 set -u
 cd "$(dirname "$0")"
-dotnet build 001_Forest/BrareVio-Forest-Launcher.csproj -c Release -nologo -v q -clp:ErrorsOnly || exit 1
-exe=001_Forest/bin/Release/net48/BrareVio-Forest-Launcher.exe
+dotnet build BrareVio-Forest-Launcher/BrareVio-Forest-Launcher.csproj -c Release -nologo -v q -clp:ErrorsOnly || exit 1
+exe=BrareVio-Forest-Launcher/bin/Release/net48/BrareVio-Forest-Launcher.exe
 out=$(mktemp)
 passed=0 failed=0
 result() {
@@ -16,7 +16,7 @@ for flag in --self-test --ui-test --requirements-test --requirements-ui-test --f
     MONO_IOMAP=all timeout 600 xvfb-run -a mono "$exe" "$flag" >"$out" 2>&1
     result "$flag" $?
 done
-dotnet test 002_part/tests -nologo -v q >"$out" 2>&1
+dotnet test TordaTec/tests -nologo -v q >"$out" 2>&1
 result "TordaTec tests" $?
 grep -E "Passed!|Failed!" "$out"
 rm -f "$out"
