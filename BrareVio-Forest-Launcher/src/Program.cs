@@ -25,10 +25,10 @@ static class LauncherUpgradeUiTests
    string root=Path.Combine(Path.GetTempPath(),"BrareVio-Upgrade-UI-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);File.WriteAllText(Path.Combine(root,"SonsOfTheForest.exe"),"INERT CLIENT FIXTURE");
    // The old setup gets only the first eleven pinned modules, so the upgrade must add the twelfth
    // itself.
-   var engine=new ModEngine(root);byte[][] old=PinnedPack.Read(resource);engine.Install(resource("Redloader.zip"),resource("TordaTec.dll"),System.Text.Encoding.UTF8.GetString(resource("ClientManifest.json")));engine.InstallPinnedMods(old.Take(11));
+   var engine=new ModEngine(root);byte[][] packages=PinnedPack.Read(resource);engine.Install(resource("Redloader.zip"),resource("TordaTec.dll"),System.Text.Encoding.UTF8.GetString(resource("ClientManifest.json")));engine.InstallPinnedMods(packages.Take(11));
    // The second pass imports the twelfth module up front to check that the upgrade does not
    // duplicate it.
-   if(alreadyImported)engine.Import(old[11]);
+   if(alreadyImported)engine.Import(packages[11]);
    // Removing BundledPaths makes the state file look like one written before that field existed.
    var ser=new JavaScriptSerializer();string statePath=Path.Combine(root,".BrareVioMods","state.json");var raw=ser.Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(statePath));raw.Remove("BundledPaths");File.WriteAllText(statePath,ser.Serialize(raw));
    Directory.CreateDirectory(Path.Combine(root,"UserData"));File.WriteAllText(Path.Combine(root,"UserData","ForestTalk.cfg"),"PRIVATE SETTINGS KEEP");

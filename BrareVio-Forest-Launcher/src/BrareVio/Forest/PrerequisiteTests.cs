@@ -122,11 +122,11 @@ namespace BrareVio.Forest
         string root = Root(); List<string> checks = new List<string>();
         // This marker belongs to the real user profile and the launcher may rewrite it during the
         // scripted run, so its bytes are saved first and restored or deleted in the finally block.
-        string cacheMarker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrareVio", "ForestLauncher", "game-folder.txt");
+        string folderMarker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrareVio", "ForestLauncher", "game-folder.txt");
         // Null means no marker existed before the run, and the cleanup then deletes any marker the
         // run created instead of writing one back.
-        byte[] priorCache = File.Exists(cacheMarker) ? File.ReadAllBytes(cacheMarker) : null;
-        Action restoreMarker = delegate { if (priorCache != null) File.WriteAllBytes(cacheMarker, priorCache); else if (File.Exists(cacheMarker)) File.Delete(cacheMarker); };
+        byte[] priorMarker = File.Exists(folderMarker) ? File.ReadAllBytes(folderMarker) : null;
+        Action restoreMarker = delegate { if (priorMarker != null) File.WriteAllBytes(folderMarker, priorMarker); else if (File.Exists(folderMarker)) File.Delete(folderMarker); };
         try
         {
             // The cancel run comes first and each run uses its own game folder and cache, so the

@@ -206,15 +206,15 @@ namespace BrareVio.Forest
             string eol = "\r\n"; foreach (Line l in lines) if (l.End.Length > 0) { eol = l.End; break; }
             HashSet<string> tables = new HashSet<string>(StringComparer.Ordinal), keys = new HashSet<string>(StringComparer.Ordinal);
             Dictionary<string, Tuple<int, int, int>> found = new Dictionary<string, Tuple<int, int, int>>(StringComparer.Ordinal);
-            string table = ""; int taIndex = -1, firstTable = -1;
+            string table = ""; int forestTalkIndex = -1, nextTable = -1;
             for (int li = 0; li < lines.Count; li++) {
                 string text = lines[li].Text; int end = CodeEnd(text); string code = text.Substring(0, end), trimmed = code.Trim();
                 if (trimmed.Length == 0) continue;
                 if (trimmed[0] == '[') {
                     if (trimmed.Length < 3 || trimmed[trimmed.Length - 1] != ']' || trimmed.StartsWith("[[", StringComparison.Ordinal)) Fail();
-                    // firstTable records the header that follows ForestTalk, so new keys go at the
+                    // nextTable records the header that follows ForestTalk, so new keys go at the
                     // end of that section. It must be set before table is reassigned.
-                    string n = Name(trimmed.Substring(1, trimmed.Length - 2)); if (!tables.Add(n)) Fail(); if (table == "ForestTalk" && firstTable < 0) firstTable = li; table = n; if (table == "ForestTalk") taIndex = li; continue;
+                    string n = Name(trimmed.Substring(1, trimmed.Length - 2)); if (!tables.Add(n)) Fail(); if (table == "ForestTalk" && nextTable < 0) nextTable = li; table = n; if (table == "ForestTalk") forestTalkIndex = li; continue;
                 }
                 int eq = code.IndexOf('='); if (eq < 1) Fail();
                 // A top-level ForestTalk key would clash with the table. The "\0" separator keeps
@@ -225,17 +225,17 @@ namespace BrareVio.Forest
                 // replaced, so trailing comments survive.
                 if (table == "ForestTalk" && changes.ContainsKey(k)) { if (text[vs] != '"' && text[vs] != '\'') Fail(); found.Add(k, Tuple.Create(li, vs, ve)); }
             }
-            if (firstTable < 0) firstTable = lines.Count;
+            if (nextTable < 0) nextTable = lines.Count;
             foreach (KeyValuePair<string, Tuple<int, int, int>> it in found) { Tuple<int, int, int> r = it.Value; Line l = lines[r.Item1]; l.Text = l.Text.Substring(0, r.Item2) + Quote(changes[it.Key]) + l.Text.Substring(r.Item3); }
             List<Line> insert = new List<Line>();
             // Without a ForestTalk table, one is appended at the end after a blank separator line.
-            if (taIndex < 0) { firstTable = lines.Count; if (lines.Count > 0) insert.Add(new Line("", eol)); insert.Add(new Line("[ForestTalk]", eol)); }
+            if (forestTalkIndex < 0) { nextTable = lines.Count; if (lines.Count > 0) insert.Add(new Line("", eol)); insert.Add(new Line("[ForestTalk]", eol)); }
             foreach (string k in Keys) if (!found.ContainsKey(k)) insert.Add(new Line(k + " = " + Quote(changes[k]), eol));
             if (insert.Count > 0) {
                 // The line before the insertion point may lack a terminator. Without one, the
                 // inserted header would join that line.
-                if (firstTable > 0 && lines[firstTable - 1].End.Length == 0) lines[firstTable - 1].End = eol;
-                lines.InsertRange(firstTable, insert);
+                if (nextTable > 0 && lines[nextTable - 1].End.Length == 0) lines[nextTable - 1].End = eol;
+                lines.InsertRange(nextTable, insert);
             }
             StringBuilder sb = new StringBuilder();
             foreach (Line l in lines) sb.Append(l.Text).Append(l.End);
@@ -334,8 +334,8 @@ namespace BrareVio.Forest
 
         public static NpcPresetResult Apply(string gameRoot, string presetJson)
         {
-            string parent = null;
-            bool removeTempBackup = false;
+            string temp = null;
+            bool removeTemp = false;
             try {
                 Dictionary<string, string> changes = Preset(presetJson);
                 string game = Game(gameRoot); string folder = Path.Combine(game, "UserData"); NoLinks(folder); Directory.CreateDirectory(folder);
@@ -352,13 +352,13 @@ namespace BrareVio.Forest
                         byte[] after = Transform(before, changes); string afterHash = Hash(after);
                         if (beforeHash == afterHash) return new NpcPresetResult { Changed = false, BeforeHash = beforeHash, AfterHash = afterHash };
                         string backup = null; FileSecurity acl = existed ? File.GetAccessControl(cfg, AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group) : null;
-                        parent = Path.Combine(folder, ".brarevio-npc-" + Guid.NewGuid().ToString("N") + ".tmp"); WritePrivate(parent, after, out removeTempBackup);
+                        temp = Path.Combine(folder, ".brarevio-npc-" + Guid.NewGuid().ToString("N") + ".tmp"); WritePrivate(temp, after, out removeTemp);
                         // The backup is written only for an existing file, and it keeps the
                         // pre-import bytes with owner-only access.
                         if (existed) { backup = Path.Combine(folder, ".brarevio-npc-" + Guid.NewGuid().ToString("N") + ".bak"); bool b; WritePrivate(backup, before, out b); }
                         // After the commit the temp file has become the config, so the finally
                         // block must not delete it.
-                        Commit(cfg, parent, existed, beforeHash); removeTempBackup = false; NoLinks(cfg);
+                        Commit(cfg, temp, existed, beforeHash); removeTemp = false; NoLinks(cfg);
                         // The file is reread to confirm that exactly the transformed bytes landed.
                         if (Hash(ReadBounded(cfg, 512 * 1024)) != afterHash) throw new IOException("NPC settings readback failed.");
                         if (existed && !SameAcl(acl, File.GetAccessControl(cfg, AccessControlSections.Access | AccessControlSections.Owner | AccessControlSections.Group))) throw new IOException("NPC settings ACL was not preserved.");
@@ -366,7 +366,7 @@ namespace BrareVio.Forest
                     } finally { g.ReleaseMutex(); }
                 }
             } catch { throw new IOException("Private NPC settings were not confirmed. Existing preferences and any private backup must be checked before retrying."); }
-            finally { if (removeTempBackup && parent != null) try { File.Delete(parent); } catch { } }
+            finally { if (removeTemp && temp != null) try { File.Delete(temp); } catch { } }
         }
     }
 }
